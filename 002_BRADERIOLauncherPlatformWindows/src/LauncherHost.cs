@@ -62,7 +62,7 @@ public static class LauncherHost
                 }
                 // The exclusive share mode makes a second launcher fail here while this one holds
                 // the file; the lock lasts until launch has been called.
-                await using FileStream updateLock = new(Path.Combine(installRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                using FileStream updateLock = new(Path.Combine(installRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 await EnsureInstalledAndUpdatedAsync(config, service, options);
                 service.LaunchInstalledApplication(config, options.OpenTarget);
             }
