@@ -63,6 +63,8 @@ public static class LauncherHost
                 // The exclusive share mode makes a second launcher fail here while this one holds
                 // the file; the lock lasts until launch has been called.
                 using FileStream updateLock = new(Path.Combine(installRoot, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                // Mono keeps share modes within one process only; a record lock keeps out the others too.
+                updateLock.Lock(0, 1);
                 await EnsureInstalledAndUpdatedAsync(config, service, options);
                 service.LaunchInstalledApplication(config, options.OpenTarget);
             }
