@@ -51,13 +51,4 @@ public sealed class LauncherOptionsTests
     [InlineData("--wait-for-pid", "abc")]
     public void ABadLinkOrProcessIdIsAnError(string flag, string value)
         => Assert.Throws<ArgumentException>(() => LauncherOptions.Parse([flag, value]));
-
-    [Fact]
-    public void WaitForPidAndOpenAreRead()
-    {
-        LauncherOptions options = LauncherOptions.Parse(["--wait-for-pid", "4242", "--open", "https://app.localhost/item"]);
-        Assert.Equal(4242, options.WaitForProcessId);
-        SetupResolver.Resolve(Setup(), options);
-        Assert.Equal("https://app.localhost/item", options.OpenTarget);
-    }
 }

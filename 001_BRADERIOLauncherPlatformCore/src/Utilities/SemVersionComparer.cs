@@ -9,11 +9,11 @@ public static class SemVersionComparer
     {
         string[] left = a.Split('+')[0].Split(new[] { '-' }, 2), right = b.Split('+')[0].Split(new[] { '-' }, 2);
         int result = CompareIdentifiers(left[0], right[0]);
-        if (result != 0 || left.Length == right.Length && left.Length == 1)
+        if (result != 0)
             return result;
         if (left.Length != right.Length)
             return left.Length == 1 ? 1 : -1;
-        return CompareIdentifiers(left[1], right[1]);
+        return left.Length == 1 ? 0 : CompareIdentifiers(left[1], right[1]);
     }
 
     /// <summary>
