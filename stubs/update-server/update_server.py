@@ -4,7 +4,7 @@ https://localhost:8443/ serving www/ beside this file, and `publish`, which puts
 application folder there (zip, SHA-256, latest.json).
 
   python3 stubs/update-server/update_server.py serve
-  python3 stubs/update-server/update_server.py publish FOLDER --app demo --channel stable --version 1.0.0 --exe Demo.exe
+  python3 stubs/update-server/update_server.py publish FOLDER --app demo --application-id demo-stable --channel stable --version 1.0.0 --exe Demo.exe
 
 At its first start `serve` makes a certificate for localhost with openssl and has the machine trust
 it (update-ca-certificates, which Debian's ca-certificates-mono hands on to Mono): run it as root.
@@ -50,7 +50,7 @@ def publish(args):
                 archive.write(path, os.path.relpath(path, args.folder))
     with open(package, "rb") as data:
         sha256 = hashlib.sha256(data.read()).hexdigest()
-    manifest = {"applicationId": args.app, "channel": args.channel, "version": args.version,
+    manifest = {"applicationId": args.application_id, "channel": args.channel, "version": args.version,
                 "packageUrl": f"{BASE}{args.app}/{args.channel}/{os.path.basename(package)}",
                 "sha256": sha256, "mainExecutable": args.exe}
     with open(os.path.join(folder, "latest.json"), "w") as out:
@@ -64,6 +64,7 @@ commands.add_parser("serve").set_defaults(run=serve)
 release = commands.add_parser("publish")
 release.add_argument("folder")
 release.add_argument("--app", required=True)
+release.add_argument("--application-id", required=True)
 release.add_argument("--channel", default="stable")
 release.add_argument("--version", required=True)
 release.add_argument("--exe", required=True)

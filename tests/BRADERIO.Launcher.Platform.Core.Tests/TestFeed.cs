@@ -61,7 +61,7 @@ internal sealed class TestFeed : IDisposable
         byte[] package = buffer.ToArray();
         Serve($"/{version}.zip", package);
         Serve("/latest.json", Encoding.UTF8.GetBytes($$"""
-            {"applicationId":"demo","channel":"stable","version":"{{version}}","packageUrl":"{{BaseUrl}}{{version}}.zip","sha256":"{{Convert.ToHexString(SHA256.HashData(package))}}","mainExecutable":"Demo.exe"}
+            {"applicationId":"demo-stable","channel":"stable","version":"{{version}}","packageUrl":"{{BaseUrl}}{{version}}.zip","sha256":"{{Convert.ToHexString(SHA256.HashData(package))}}","mainExecutable":"Demo.exe"}
             """));
     }
 

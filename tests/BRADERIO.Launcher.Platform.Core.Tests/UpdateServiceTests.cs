@@ -97,6 +97,7 @@ public sealed class UpdateServiceTests : IDisposable
 
     [Theory]
     [InlineData(nameof(UpdateManifest.ApplicationId), "other")]
+    [InlineData(nameof(UpdateManifest.ApplicationId), "demo")]
     [InlineData(nameof(UpdateManifest.Channel), "qa")]
     [InlineData(nameof(UpdateManifest.Channel), "beta")]
     [InlineData(nameof(UpdateManifest.PackageUrl), "http://updates.localhost/1.0.0.zip")]
@@ -109,7 +110,7 @@ public sealed class UpdateServiceTests : IDisposable
     {
         LauncherConfig config = feed.Config();
         config.ManifestUrl = "https://updates.localhost/latest.json";
-        var manifest = new UpdateManifest { ApplicationId = "demo", Version = "1.0.0", PackageUrl = "https://updates.localhost/1.0.0.zip", Sha256 = new string('a', 64), MainExecutable = "demo.EXE" };
+        var manifest = new UpdateManifest { ApplicationId = "demo-stable", Version = "1.0.0", PackageUrl = "https://updates.localhost/1.0.0.zip", Sha256 = new string('a', 64), MainExecutable = "demo.EXE" };
         service.ValidateManifest(config, manifest);
 
         typeof(UpdateManifest).GetProperty(field)!.SetValue(manifest, value);

@@ -283,7 +283,7 @@ public sealed class UpdateService
         if (!string.IsNullOrWhiteSpace(manifest.MinimumLauncherVersion) && (!Version.TryParse(manifest.MinimumLauncherVersion, out var minLauncherVersion) || (System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0)) < minLauncherVersion))
             throw new InvalidOperationException("Install the latest application launcher before applying this app update.");
 
-        if (!string.Equals(manifest.ApplicationId, config.App, StringComparison.Ordinal))
+        if (!string.Equals(manifest.ApplicationId, config.ApplicationId, StringComparison.Ordinal))
             throw new InvalidOperationException("Update manifest belongs to another application.");
 
         if (string.IsNullOrWhiteSpace(manifest.Version))
