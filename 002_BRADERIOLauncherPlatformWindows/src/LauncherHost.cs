@@ -111,7 +111,7 @@ public static class LauncherHost
             // only on a first install.
             if (usableExisting)
             {
-                ShowNonBlockingWarning($"{config.DisplayName} could not check for updates.{Environment.NewLine}{Environment.NewLine}The existing installed version {installed.Version} will start.{Environment.NewLine}{Environment.NewLine}{ex.Message}");
+                ShowWarning($"{config.DisplayName} could not check for updates.{Environment.NewLine}{Environment.NewLine}The existing installed version {installed.Version} will start.{Environment.NewLine}{Environment.NewLine}{ex.Message}");
                 return;
             }
 
@@ -141,7 +141,7 @@ public static class LauncherHost
                 // the error is rethrown.
                 if (usableExisting)
                 {
-                    ShowNonBlockingWarning($"{config.DisplayName} {manifest.Version} could not be installed.{Environment.NewLine}{Environment.NewLine}The existing version {installed.Version} will start instead.{Environment.NewLine}{Environment.NewLine}{ex.Message}");
+                    ShowWarning($"{config.DisplayName} {manifest.Version} could not be installed.{Environment.NewLine}{Environment.NewLine}The existing version {installed.Version} will start instead.{Environment.NewLine}{Environment.NewLine}{ex.Message}");
                     return;
                 }
 
@@ -150,7 +150,7 @@ public static class LauncherHost
         }
     }
 
-    private static void ShowNonBlockingWarning(string message)
+    private static void ShowWarning(string message)
     {
         MessageBox.Show(message, "Application Update", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
