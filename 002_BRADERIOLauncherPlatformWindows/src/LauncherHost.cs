@@ -89,7 +89,7 @@ public static class LauncherHost
 
     private static async Task EnsureInstalledAndUpdatedAsync(LauncherConfig config, UpdateService service, LauncherOptions options)
     {
-        BRADERIO.Launcher.Platform.Core.Models.InstalledVersionInfo installed = service.GetInstalledVersion(config);
+        InstalledVersionInfo installed = service.GetInstalledVersion(config);
         bool usableExisting = service.IsUsableInstalledVersion(config, installed);
 
         // With updates off, only an existing usable install lets startup go on.
@@ -99,7 +99,7 @@ public static class LauncherHost
             return;
         }
 
-        BRADERIO.Launcher.Platform.Core.Models.UpdateManifest manifest;
+        UpdateManifest manifest;
         try
         {
             manifest = await service.GetLatestManifestAsync(config);
