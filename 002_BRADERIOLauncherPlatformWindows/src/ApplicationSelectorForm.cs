@@ -20,7 +20,7 @@ internal sealed class ApplicationSelectorForm : Form
         setup = value; Text = setup.Title; Width = 460; Height = 245; StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
         // Editions are de-duplicated because several applications can share one edition across
         // channels; setting index 0 throws when the setup lists no applications.
-        editions.Items.AddRange(setup.Applications.Select(a => a.Edition).Distinct().Cast<object>().ToArray()); editions.SelectedIndex = 0;
+        editions.Items.AddRange(setup.Applications.Select(a => a.Edition).Distinct().ToArray()); editions.SelectedIndex = 0;
         channels.Items.AddRange(["DEV / QA", "Production"]); channels.SelectedIndex = 0;
         // The DialogResult on each button closes the modal dialog and returns that result without
         // a click handler.
